@@ -21,7 +21,7 @@ class ReleaseTools {
  [DllImport("kernel32.dll", SetLastError=true, CharSet=CharSet.Unicode)]
  static extern bool MoveFileEx(string source,string target,int flags);
  const string Origin="https://api.renlelia.example";
- const string PublicKey="<RSAKeyValue><Modulus>v/LFW28w5sLu5/4FZwyK5rn1QgfsH0r6cNCgtnApCrgBcMCzGk0pM5uBKPZ+e5IIlVq3lJ/rGioaOOnBufuTSFrK+/Xumr8/sfSPVgm1CnAqAXmVFGY+7JfKK9RvTC6CnEK8nNHjRYEG2ueuYNF/W/ijYSJn0kWDUT2Bm19rvds53dPSXzYbvgLntGHRu9c4RLfDArnrh7/ijyBpXVXDMthdQJpsh00WRg7r6Bon+3cxGU93golNf8i9NSObvnT40sM7ymIO4Ssk3QB2AiYhGmqnVMx0uQlGPaUh8XEzvOuvHW2pl385c+dU0ReGk79fLl+6ZYDgAZwH3emdyCy3VUFlBEhlfj83XvLV3LHwuDnm+3bB4RriFYoLemyagLh1Q7cZnjF27qlEYz+RqmbSgkTisBJNlJ3I4EYRa9xpbGq9P8Egp3hcIY37hMGK0U+rGyKm/YBX0dV8Adqofsta43dmI4JFfpIsk9/5KSBPG+KIhHwnPvDW+wV8ELW2ej09</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+ const string PublicKey="<RSAKeyValue><Modulus>vojrNNM+5tdRrmndhvzzx5hZPgySnXBryLWfO2MPvxq1LsQKa6Qdoi8sjOFXP5vgOTv55ieVxAYN9rMuGK/OwugXzvrQgxvy+xkIJT0M9WoeI7li+vhq65KxXGSyNwsoZGwmQhZuTx2HsD+e85/p4k3NAr6nb03xGVOTFLdnFmehHaM1btt6OmzpUGrqmYO1iEPRpXyv7qnYkjaiN6wwkb0i1sfIVHLtX4NG7p2kaYin9y3cFQNCbAafG7FNFGyHzr8WFSuBcf70EVCemMZDHVug4lPff8CrLAW9Ixa0R0mohykkuDChJrvHnXDEIYl1H6bUH9QB060AfRBU+JSUPQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
  const string VersionText="1.0.33";
  static JavaScriptSerializer Json=new JavaScriptSerializer();
  static string Get(Dictionary<string,object>d,string key){return Convert.ToString(d[key]);}
@@ -138,7 +138,7 @@ class ReleaseTools {
   }finally{if(stage!=null&&Directory.Exists(stage)){try{Directory.Delete(stage,true);}catch{}}gate.ReleaseMutex();}}
  }
  static string Root(){
-  string cur=AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');DirectoryInfo parent=Directory.GetParent(cur);
+  string cur=AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);DirectoryInfo parent=Directory.GetParent(cur);
   // Running from root\releases\<version>\ means the root is two levels up; otherwise the per-user
   // local data folder is used.
   return parent!=null&&parent.Name=="releases"?parent.Parent.FullName:Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Renlelia");

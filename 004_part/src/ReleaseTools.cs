@@ -18,8 +18,8 @@ using System.Windows.Forms;
 
 class ReleaseTools {
     static JavaScriptSerializer Json = new JavaScriptSerializer();
-    const string Origin = "https://updates.example";
-    const string PublicKey = "<RSAKeyValue><Modulus>v/LFW28w5sLu5/4FZwyK5rn1QgfsH0r6cNCgtnApCrgBcMCzGk0pM5uBKPZ+e5IIlVq3lJ/rGioaOOnBufuTSFrK+/Xumr8/sfSPVgm1CnAqAXmVFGY+7JfKK9RvTC6CnEK8nNHjRYEG2ueuYNF/W/ijYSJn0kWDUT2Bm19rvds53dPSXzYbvgLntGHRu9c4RLfDArnrh7/ijyBpXVXDMthdQJpsh00WRg7r6Bon+3cxGU93golNf8i9NSObvnT40sM7ymIO4Ssk3QB2AiYhGmqnVMx0uQlGPaUh8XEzvOuvHW2pl385c+dU0ReGk79fLl+6ZYDgAZwH3emdyCy3VUFlBEhlfj83XvLV3LHwuDnm+3bB4RriFYoLemyagLh1Q7cZnjF27qlEYz+RqmbSgkTisBJNlJ3I4EYRa9xpbGq9P8Egp3hcIY37hMGK0U+rGyKm/YBX0dV8Adqofsta43dmI4JFfpIsk9/5KSBPG+KIhHwnPvDW+wV8ELW2ej09</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+    const string Origin = "https://api.renlelia.example";
+    const string PublicKey = "<RSAKeyValue><Modulus>vojrNNM+5tdRrmndhvzzx5hZPgySnXBryLWfO2MPvxq1LsQKa6Qdoi8sjOFXP5vgOTv55ieVxAYN9rMuGK/OwugXzvrQgxvy+xkIJT0M9WoeI7li+vhq65KxXGSyNwsoZGwmQhZuTx2HsD+e85/p4k3NAr6nb03xGVOTFLdnFmehHaM1btt6OmzpUGrqmYO1iEPRpXyv7qnYkjaiN6wwkb0i1sfIVHLtX4NG7p2kaYin9y3cFQNCbAafG7FNFGyHzr8WFSuBcf70EVCemMZDHVug4lPff8CrLAW9Ixa0R0mohykkuDChJrvHnXDEIYl1H6bUH9QB060AfRBU+JSUPQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
     [DllImport("kernel32.dll", CharSet=CharSet.Unicode, SetLastError=true)] static extern bool MoveFileEx(string source, string target, int flags);
     const string VersionText = "1.0.33";
 
@@ -139,13 +139,13 @@ class ReleaseTools {
         Uri u = new Uri(text);
         // Accepts only https on the default port, with no user info, on this host and under
         // /releases/.
-        if (u.Scheme != "https" || u.Host != "updates.example" || !u.IsDefaultPort || u.UserInfo != "" || !u.AbsolutePath.StartsWith("/releases/")) throw new Exception("更新地址无效。");
+        if (u.Scheme != "https" || u.Host != "api.renlelia.example" || !u.IsDefaultPort || u.UserInfo != "" || !u.AbsolutePath.StartsWith("/releases/")) throw new Exception("更新地址无效。");
     }
     static string PackageUrl(string url) {
         ValidateUrl(url); Uri u = new Uri(url);
         // The path must name either a full package (x.y.z) or a patch (x.y.z to x.y.z). Its file
         // name is then moved onto the download host with the "/releases/" prefix removed.
-        if (Regex.IsMatch(u.AbsolutePath, @"^/releases/Renlelia-(?:[0-9]+\.[0-9]+\.[0-9]+\.zip|Patch-[0-9]+\.[0-9]+\.[0-9]+-to-[0-9]+\.[0-9]+\.[0-9]+\.zip)$")) return "https://downloads.example/" + u.AbsolutePath.Substring("/releases/".Length);
+        if (Regex.IsMatch(u.AbsolutePath, @"^/releases/Renlelia-(?:[0-9]+\.[0-9]+\.[0-9]+\.zip|Patch-[0-9]+\.[0-9]+\.[0-9]+-to-[0-9]+\.[0-9]+\.[0-9]+\.zip)$")) return "https://downloads.renlelia.example/" + u.AbsolutePath.Substring("/releases/".Length);
         throw new Exception("更新包地址无效。");
     }
     static Dictionary<string, object> SelectPatch(Dictionary<string, object> manifest, string root) {
