@@ -72,13 +72,19 @@ static class Programs {
             string output = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return output.Trim();
         }
     }
-    // Waits for a visible window of that name (a message box's caption, or a label's text), then
-    // presses the button named button in it.
+    // The visible window of that name (a message box's caption, a label's text or a button's), or
+    // null. xdotool's own --name search does not match Chinese names, so each name is compared here.
+    static string Window(string name) {
+        foreach (string id in Xdotool("search --onlyvisible --name .").Split('\n'))
+            if (id != "" && Xdotool("getwindowname " + id) == name) return id;
+        return null;
+    }
+    // Waits for the window, then presses the button of that name.
     public static void Answer(string window, string button) {
-        for (int i = 0; i < 240 && Xdotool("search --onlyvisible --name \"^" + window + "$\"") == ""; i++) Thread.Sleep(250);
-        Assert.NotEqual("", Xdotool("search --onlyvisible --name \"^" + window + "$\""));
+        for (int i = 0; i < 120 && Window(window) == null; i++) Thread.Sleep(250);
+        Assert.True(Window(window) != null, "no window " + window);
         Thread.Sleep(500);
-        Xdotool("search --onlyvisible --name \"^" + button + "$\" windowfocus --sync key Return");
+        Xdotool("mousemove --sync --window " + Window(button) + " 8 8 click 1");
     }
     // What the browser stand-in recorded in that folder: its working folder, then its arguments.
     public static string[] Record(string folder) {
