@@ -80,10 +80,13 @@ static class Programs {
         return null;
     }
     // Waits for the window, then presses the button of that name.
-    public static void Answer(string window, string button) {
+    public static void WaitFor(string window) {
         for (int i = 0; i < 120 && Window(window) == null; i++) Thread.Sleep(250);
         Assert.True(Window(window) != null, "no window " + window);
         Thread.Sleep(500);
+    }
+    public static void Answer(string window, string button) {
+        WaitFor(window);
         Xdotool("mousemove --sync --window " + Window(button) + " 8 8 click 1");
     }
     // What the browser stand-in recorded in that folder: its working folder, then its arguments.
