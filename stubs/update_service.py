@@ -11,7 +11,7 @@ that folder). From the packages in PACKAGES it serves:
       Renlelia-Patch-A.B.C-to-X.Y.Z.zip
   https://downloads.renlelia.example/<package>       the package itself
 """
-import base64, hashlib, json, os, re, ssl, subprocess, sys, zipfile
+import base64, hashlib, io, json, os, re, ssl, subprocess, sys, zipfile
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 HERE = os.path.dirname(os.path.abspath(__file__))
@@ -36,13 +36,14 @@ def latest(folder):
     if not fulls:
         return None
     _, version, name = max(fulls)
-    with zipfile.ZipFile(os.path.join(folder, name)) as z:
+    full = read(os.path.join(folder, name))
+    with zipfile.ZipFile(io.BytesIO(full)) as z:
         files = {n: sha256(z.read(n)) for n in z.namelist() if not n.endswith("/")}
     notes = os.path.join(folder, "Renlelia-%s.txt" % version)
     manifest = {
         "version": version,
         "url": "https://%s/releases/%s" % (API, name),
-        "sha256": sha256(read(os.path.join(folder, name))),
+        "sha256": sha256(full),
         "notes": read(notes).decode("utf-8").strip() if os.path.exists(notes) else "",
         "patches": [{"from": m.group(1), "url": "https://%s/releases/%s" % (API, n), "sha256": sha256(read(os.path.join(folder, n))), "files": files}
                     for n in names for m in [PATCH.match(n)] if m and m.group(2) == version],
@@ -74,12 +75,13 @@ class Site(Proxy):
         super().__init__(request, address, server)
 
     def do_GET(self):
-        folder = self.server.folder
+        name = self.path[1:]
+        package = os.path.join(self.server.folder, name)
         body = None
         if self.host == API and self.path == "/releases/latest.json":
-            body = latest(folder)
-        elif self.host == DOWNLOADS and (FULL.match(self.path[1:]) or PATCH.match(self.path[1:])) and os.path.isfile(os.path.join(folder, self.path[1:])):
-            body = read(os.path.join(folder, self.path[1:]))
+            body = latest(self.server.folder)
+        elif self.host == DOWNLOADS and (FULL.match(name) or PATCH.match(name)) and os.path.isfile(package):
+            body = read(package)
         if body is None:
             self.send_error(404)
             return

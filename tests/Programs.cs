@@ -79,12 +79,13 @@ static class Programs {
             if (id != "" && Xdotool("getwindowname " + id) == name) return id;
         return null;
     }
-    // Waits for the window, then presses the button of that name.
+    // Waits for the window to show.
     public static void WaitFor(string window) {
         for (int i = 0; i < 120 && Window(window) == null; i++) Thread.Sleep(250);
         Assert.True(Window(window) != null, "no window " + window);
         Thread.Sleep(500);
     }
+    // Waits for the window, then presses the button of that name.
     public static void Answer(string window, string button) {
         WaitFor(window);
         Xdotool("mousemove --sync --window " + Window(button) + " 8 8 click 1");
