@@ -3,15 +3,15 @@
 set -e
 cd "$(dirname "$0")"
 out=build
-version=$(sed -n 's/.*VersionText = "\(.*\)";/\1/p' 004_part/src/ReleaseTools.cs)
+version=$(sed -n 's/.*VersionText = "\(.*\)";/\1/p' src/Setup/ReleaseTools.cs)
 forms="-r:System.Windows.Forms -r:System.Drawing"
 tools="$forms -r:System.Web.Extensions -r:System.IO.Compression -r:Microsoft.CSharp"
 rm -rf $out && mkdir -p $out/Application $out/backend $out/package/Application/145.1.2.3
-mcs -nologo -target:winexe $forms -out:$out/Renlelia.exe 001_part/src/Bootstrap.cs
-mcs -nologo -target:winexe $forms -out:$out/RenleliaBrowser.exe 003_part/src/launcher.cs
-mcs -nologo -target:winexe $tools -out:$out/Update.exe 002_part/src/ReleaseTools.cs
+mcs -nologo -target:winexe $forms -out:$out/Renlelia.exe src/Renlelia/Bootstrap.cs
+mcs -nologo -target:winexe $forms -out:$out/RenleliaBrowser.exe src/RenleliaBrowser/launcher.cs
+mcs -nologo -target:winexe $tools -out:$out/Update.exe src/Update/ReleaseTools.cs
 mcs -nologo -out:$out/Application/desktxp.exe stubs/desktxp.cs
-cp 003_part/backend/server.py $out/backend/
+cp src/RenleliaBrowser/backend/server.py $out/backend/
 
 # The MoveFileEx stand-in, mapped into Mono's kernel32.dll through a copy of its config.
 gcc -shared -fPIC -O2 -o $out/libkernel32.so stubs/movefileex.c
@@ -31,4 +31,4 @@ printf '{"version": "%s", "url": "https://api.renlelia.example/releases/Renlelia
 openssl dgst -sha256 -sign stubs/release-key.pem -out $out/manifest.sig $out/manifest.json
 printf '{"payload": "%s", "signature": "%s"}' "$(base64 -w0 $out/manifest.json)" "$(base64 -w0 $out/manifest.sig)" > $out/release.json
 
-mcs -nologo -target:winexe $tools -out:$out/Setup.exe -resource:$out/client.zip,client.zip -resource:$out/Renlelia.exe,Bootstrap.exe -resource:$out/release.json,release.json 004_part/src/ReleaseTools.cs
+mcs -nologo -target:winexe $tools -out:$out/Setup.exe -resource:$out/client.zip,client.zip -resource:$out/Renlelia.exe,Bootstrap.exe -resource:$out/release.json,release.json src/Setup/ReleaseTools.cs
