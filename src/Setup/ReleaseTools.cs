@@ -199,8 +199,8 @@ class ReleaseTools {
                 // patched or reused, is then checked against its SHA-256 from the manifest, and
                 // the running size is capped at 2,000,000,000 bytes.
                 long total=0; foreach (KeyValuePair<string,object> pair in files) {
-                    string reused = Path.Combine(stage, pair.Key.Replace('/', Path.DirectorySeparatorChar));
-                    if (!File.Exists(reused)) {
+                    string target = Path.Combine(stage, pair.Key.Replace('/', Path.DirectorySeparatorChar));
+                    if (!File.Exists(target)) {
                         string source = Path.Combine(oldDir, pair.Key.Replace('/', Path.DirectorySeparatorChar));
                         // Walks from the reused file up to oldDir and refuses any reparse point
                         // along the way, so a copied file always comes from inside the old release
@@ -210,10 +210,10 @@ class ReleaseTools {
                             if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) throw new Exception("本机文件路径无效。");
                             if (current == oldDir) break;
                         }
-                        Directory.CreateDirectory(Path.GetDirectoryName(reused)); File.Copy(source, reused, false);
+                        Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(source, target, false);
                     }
-                    total += new FileInfo(reused).Length;
-                    if (total > 2000000000L || Hash(reused) != Convert.ToString(pair.Value)) throw new Exception("本机文件或补丁内容不匹配。");
+                    total += new FileInfo(target).Length;
+                    if (total > 2000000000L || Hash(target) != Convert.ToString(pair.Value)) throw new Exception("本机文件或补丁内容不匹配。");
                 }
                 ValidateInstalled(stage);
                 PublishStage(stage, manifest, root, true, report); stage = null;
